@@ -83,12 +83,16 @@ namespace TestApp_UDTT
                     }
                 }
             }
-            catch (UnauthorizedAccessException)
+            catch (UnauthorizedAccessException e)
             {
+                Console.WriteLine("ERROR TYPE: " + e.GetType()?.ToString());
+                Console.WriteLine("Message: " + e.Message);
                 return;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Console.WriteLine("ERROR TYPE: " + e.GetType()?.ToString());
+                Console.WriteLine("Message: " + e.Message);
                 return;
             }
 
@@ -128,17 +132,27 @@ namespace TestApp_UDTT
             var sUniqueUU = 1;
 
             Console.WriteLine("*** PROCESSING JOURNAL ENTRIES ***");
-            // If no valid control line was found this path is empty and the StreamReader
-            // constructor throws.
+            // If no valid control line was found this path is empty, and the run ends here as it
+            // does when the journal file does not exist.
             sConfigFile = sConfigFile?.Trim().Trim('\"');
+            if (!File.Exists(sConfigFile))
+            {
+                File.AppendAllText(sDefaultOutFile, $"WARN: Journal file not found: '{sConfigFile}'" + Environment.NewLine);
+                return;
+            }
             using (var reader = new StreamReader(sConfigFile, Encoding.ASCII))
             {
                 for (int i = 1; !reader.EndOfStream; i++)
                 {
 
                     string line = reader.ReadLine();
-                    // Touches the first 8 characters only so a line shorter than 8 characters
-                    // throws here; the result is discarded.
+                    // A blank or short line is logged and skipped, so the other lines are still posted.
+                    if (line.Length < 615)
+                    {
+                        File.AppendAllText(sDefaultOutFile, $"WARN: Journal line {i} has fewer than 615 characters: '{line}'" + Environment.NewLine);
+                        continue;
+                    }
+                    // Touches the first 8 characters only; the result is discarded.
                     line.Substring(0, 8);
                     string sTransactionDate, sSCOA_FUNCTION_GUID, sSCOA_FUND_GUID, sSCOA_ITEM_GUID, sSCOA_PROJECT_GUID, sSCOA_COST_GUID,
                                     sSCOA_REGION_GUID, sEntityCostCentreCode, sEntitySubItemCode, sEntityProjectCode,
@@ -146,9 +160,7 @@ namespace TestApp_UDTT
                                     sCreditSCOA_COST_GUID, sCreditSCOA_REGION_GUID, sCreditEntityCostCentreCode, sCreditEntitySubItemCode,
                                     sCreditEntityProjectCode, sFinancialPeriod;
 
-                    // Fixed-width layout: every line must be at least 615 characters or a
-                    // Substring below throws, which ends the whole run because this loop has no
-                    // catch.
+                    // Fixed-width layout: every line here has at least 615 characters.
                     string sPartOne = line.Substring(0, 4);
                     string sPartTwo = line.Substring(4, 4);
                     sTransactionDate = line.Substring(8, 8);
@@ -198,10 +210,9 @@ namespace TestApp_UDTT
 
                     string sUniqueIdentifier = sLedgerdefault + sPartOne + sLedgerdefault + sPartTwo;
                     // Keeps the first 12 characters of prefix + first 4 + prefix + next 4; with a
-                    // prefix "AB", line chars "1234" and "5678" give "AB1234AB5678". A result
-                    // shorter than 12 characters makes Substring throw, so the prefix must be at
-                    // least 2 characters.
-                    sUniqueIdentifier = sUniqueIdentifier.Substring(0, 12); //string has no more than 12 characters
+                    // prefix "AB", line chars "1234" and "5678" give "AB1234AB5678". A prefix shorter
+                    // than 2 characters leaves the whole, shorter string.
+                    sUniqueIdentifier = sUniqueIdentifier.Substring(0, Math.Min(12, sUniqueIdentifier.Length)); //string has no more than 12 characters
                     // Debit row: uses the debit-side codes, puts the amount in DEBIT_AMOUNT and
                     // zero in CREDIT_AMOUNT; the argument order must match the column order added
                     // above.

@@ -108,9 +108,11 @@ namespace TestApp_UDTT.Tests
                 {
                     server.StandardOutput.ReadLine();
                     string[] output = Post(folder, $"Data Source=127.0.0.1,{port};User ID=sa;Password=x;Connect Timeout=5",
-                        JournalLine("12345678", "20240315", "00000123456"), JournalLine("87654321", "20240315", "000001x3456"));
+                        JournalLine("12345678", "20240315", "00000123456"), JournalLine("87654321", "20240315", "000001x3456"), "");
 
                     string[] echo = File.ReadAllLines(Path.Combine(folder, EchoLog)).Skip(1).ToArray();
+                    Assert.Equal("WARN: Journal line 3 has fewer than 615 characters: ''", echo[4]);
+                    echo = echo[..4];
                     Assert.Equal(new[] { "1", "2", "3", "4" }, echo.Select(row => row.Split(", ")[0]));
                     Assert.Equal(new[] { "1234.56, 0", "0, 1234.56", "0, 0", "0, 0" }, echo.Select(row => string.Join(", ", row.Split(", ")[25..27])));
 
