@@ -21,7 +21,7 @@ namespace TestApp_UDTT
 
             DataTable dataTable = new DataTable();
             string sConnectionString = "";
-            string sConfigFile = "";
+            string sJournalFile = "";
             string sOutDataFile = "";
             string sLedgerdefault = "";
             // Every journal row echoed is appended here and the file is never cleared, so it grows
@@ -77,7 +77,7 @@ namespace TestApp_UDTT
 
                         // the first entry is used as the current one
                         sConnectionString = saConn[0];
-                        sConfigFile = saInFile[0];
+                        sJournalFile = saInFile[0];
                         sOutDataFile = saOutFile[0];
                         sLedgerdefault = saLedger[0];
                     }
@@ -129,18 +129,18 @@ namespace TestApp_UDTT
             dataTable.Columns.Add("CREDIT_AMOUNT", typeof(double));
             dataTable.Columns.Add("REPLACE_WITH_DEFAULT", typeof(bool));
 
-            var sUniqueUU = 1;
+            var uniqueIdentifier = 1;
 
             Console.WriteLine("*** PROCESSING JOURNAL ENTRIES ***");
             // If no valid control line was found this path is empty, and the run ends here as it
             // does when the journal file does not exist.
-            sConfigFile = sConfigFile?.Trim().Trim('\"');
-            if (!File.Exists(sConfigFile))
+            sJournalFile = sJournalFile?.Trim().Trim('\"');
+            if (!File.Exists(sJournalFile))
             {
-                File.AppendAllText(sDefaultOutFile, $"WARN: Journal file not found: '{sConfigFile}'" + Environment.NewLine);
+                File.AppendAllText(sDefaultOutFile, $"WARN: Journal file not found: '{sJournalFile}'" + Environment.NewLine);
                 return;
             }
-            using (var reader = new StreamReader(sConfigFile, Encoding.ASCII))
+            using (var reader = new StreamReader(sJournalFile, Encoding.ASCII))
             {
                 for (int i = 1; !reader.EndOfStream; i++)
                 {
@@ -208,28 +208,28 @@ namespace TestApp_UDTT
                         calculatedDebitAmount = 0.0;
                     }
 
-                    string sUniqueIdentifier = sLedgerdefault + sPartOne + sLedgerdefault + sPartTwo;
+                    string sJournalReference = sLedgerdefault + sPartOne + sLedgerdefault + sPartTwo;
                     // Keeps the first 12 characters of prefix + first 4 + prefix + next 4; with a
                     // prefix "AB", line chars "1234" and "5678" give "AB1234AB5678". A prefix shorter
                     // than 2 characters leaves the whole, shorter string.
-                    sUniqueIdentifier = sUniqueIdentifier.Substring(0, Math.Min(12, sUniqueIdentifier.Length)); //string has no more than 12 characters
+                    sJournalReference = sJournalReference.Substring(0, Math.Min(12, sJournalReference.Length)); //string has no more than 12 characters
                     // Debit row: uses the debit-side codes, puts the amount in DEBIT_AMOUNT and
                     // zero in CREDIT_AMOUNT; the argument order must match the column order added
                     // above.
-                    dataTable.Rows.Add(sUniqueUU, sFinancialPeriod,
-                        "40", @"01", sUniqueIdentifier, @"Northwind Payroll", @"Northwind Payroll", @"Northwind Payroll",
+                    dataTable.Rows.Add(uniqueIdentifier, sFinancialPeriod,
+                        "40", @"01", sJournalReference, @"Northwind Payroll", @"Northwind Payroll", @"Northwind Payroll",
                         sTransactionDate, sSCOA_FUNCTION_GUID, sSCOA_FUND_GUID, sSCOA_ITEM_GUID,
                         sSCOA_PROJECT_GUID, sSCOA_COST_GUID, sSCOA_REGION_GUID,
                         sEntityCostCentreCode, sEntitySubItemCode, sEntityProjectCode,
                         null, null, null, null, null, null, null,
                         calculatedDebitAmount, 0, null);
 
-                    Console.WriteLine($"{sUniqueUU}, {sFinancialPeriod}, 40, 01, {sUniqueIdentifier}, " +
+                    Console.WriteLine($"{uniqueIdentifier}, {sFinancialPeriod}, 40, 01, {sJournalReference}, " +
                         $"Northwind Payroll, Northwind Payroll, Northwind Payroll, {sTransactionDate}, {sSCOA_FUNCTION_GUID}, {sSCOA_FUND_GUID}, {sSCOA_ITEM_GUID}, {sSCOA_PROJECT_GUID}," +
                         $" {sSCOA_COST_GUID}, {sSCOA_REGION_GUID}, {sEntityCostCentreCode}, {sEntitySubItemCode}, " +
                         $"{sEntityProjectCode}, null, null, null, null, null, null, null, {calculatedDebitAmount}, 0, null");
 
-                    string logLine = sUniqueUU + ", " + sFinancialPeriod + ", " + "40" + ", " + @"01" + ", " + sUniqueIdentifier + ", " +
+                    string logLine = uniqueIdentifier + ", " + sFinancialPeriod + ", " + "40" + ", " + @"01" + ", " + sJournalReference + ", " +
                         @"Northwind Payroll" + ", " + @"Northwind Payroll" + ", " + @"Northwind Payroll" + ", " +
                         sTransactionDate + ", " + sSCOA_FUNCTION_GUID + ", " + sSCOA_FUND_GUID + ", " + sSCOA_ITEM_GUID + ", " +
                         sSCOA_PROJECT_GUID + ", " + sSCOA_COST_GUID + ", " + sSCOA_REGION_GUID + ", " + sEntityCostCentreCode +
@@ -238,30 +238,30 @@ namespace TestApp_UDTT
                     File.AppendAllText(sDefaultOutFile, logLine);
                     // Each journal line consumes two consecutive identifiers, debit odd and credit
                     // even, both sharing the same journal reference.
-                    sUniqueUU = sUniqueUU + 1;
+                    uniqueIdentifier = uniqueIdentifier + 1;
 
                     // Credit row: the same reference and date with the credit-side codes and the
                     // amount moved to CREDIT_AMOUNT.
-                    dataTable.Rows.Add(sUniqueUU, sFinancialPeriod,
-                        "40", @"01", sUniqueIdentifier, @"Northwind Payroll", @"Northwind Payroll", @"Northwind Payroll",
+                    dataTable.Rows.Add(uniqueIdentifier, sFinancialPeriod,
+                        "40", @"01", sJournalReference, @"Northwind Payroll", @"Northwind Payroll", @"Northwind Payroll",
                         sTransactionDate, sCreditSCOA_FUNCTION_GUID, sCreditSCOA_FUND_GUID, sCreditSCOA_ITEM_GUID,
                         sCreditSCOA_PROJECT_GUID, sCreditSCOA_COST_GUID, sCreditSCOA_REGION_GUID,
                         sCreditEntityCostCentreCode, sCreditEntitySubItemCode, sCreditEntityProjectCode,
                         null, null, null, null, null, null, null,
                         0, calculatedDebitAmount, null);
-                    Console.WriteLine($"{sUniqueUU}, {sFinancialPeriod}, 40, 01, {sUniqueIdentifier}, Northwind Payroll, " +
+                    Console.WriteLine($"{uniqueIdentifier}, {sFinancialPeriod}, 40, 01, {sJournalReference}, Northwind Payroll, " +
                         $"Northwind Payroll, Northwind Payroll, {sTransactionDate}, {sCreditSCOA_FUNCTION_GUID}, {sCreditSCOA_FUND_GUID}, " +
                         $"{sCreditSCOA_ITEM_GUID}, {sCreditSCOA_PROJECT_GUID}, {sCreditSCOA_COST_GUID}, {sCreditSCOA_REGION_GUID}, {sCreditEntityCostCentreCode}, {sCreditEntitySubItemCode}, " +
                         $"{sCreditEntityProjectCode}, null, null, null, null, null, null, null, 0, {calculatedDebitAmount}, null");
 
-                    logLine = sUniqueUU + ", " + sFinancialPeriod + ", " + "40" + ", " + @"01" + ", " + sUniqueIdentifier + ", " +
+                    logLine = uniqueIdentifier + ", " + sFinancialPeriod + ", " + "40" + ", " + @"01" + ", " + sJournalReference + ", " +
                         @"Northwind Payroll" + ", " + @"Northwind Payroll" + ", " + @"Northwind Payroll" + ", " +
                         sTransactionDate + ", " + sCreditSCOA_FUNCTION_GUID + ", " + sCreditSCOA_FUND_GUID + ", " + sCreditSCOA_ITEM_GUID + ", " +
                         sCreditSCOA_PROJECT_GUID + ", " + sCreditSCOA_COST_GUID + ", " + sCreditSCOA_REGION_GUID + ", " + sCreditEntityCostCentreCode +
                         ", " + sCreditEntitySubItemCode + ", " + sCreditEntityProjectCode + ", null, null, null, null"
                         + ", null, null, null, " + 0 + ", " + calculatedDebitAmount + ", null" + Environment.NewLine;
                     File.AppendAllText(sDefaultOutFile, logLine);
-                    sUniqueUU = sUniqueUU + 1;
+                    uniqueIdentifier = uniqueIdentifier + 1;
                 }
             }
             // Marks all rows unchanged before they are passed as the table-valued parameter.
