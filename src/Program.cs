@@ -152,8 +152,6 @@ namespace TestApp_UDTT
                         File.AppendAllText(sDefaultOutFile, $"WARN: Journal line {i} has fewer than 615 characters: '{line}'" + Environment.NewLine);
                         continue;
                     }
-                    // Touches the first 8 characters only; the result is discarded.
-                    line.Substring(0, 8);
                     string sTransactionDate, sSCOA_FUNCTION_GUID, sSCOA_FUND_GUID, sSCOA_ITEM_GUID, sSCOA_PROJECT_GUID, sSCOA_COST_GUID,
                                     sSCOA_REGION_GUID, sEntityCostCentreCode, sEntitySubItemCode, sEntityProjectCode,
                                     sCreditSCOA_FUNCTION_GUID, sCreditSCOA_FUND_GUID, sCreditSCOA_ITEM_GUID, sCreditSCOA_PROJECT_GUID,
@@ -164,7 +162,6 @@ namespace TestApp_UDTT
                     string sPartOne = line.Substring(0, 4);
                     string sPartTwo = line.Substring(4, 4);
                     sTransactionDate = line.Substring(8, 8);
-                    line.Substring(16, 11);
                     sSCOA_FUNCTION_GUID = line.Substring(27, 40);
                     sSCOA_FUND_GUID = line.Substring(67, 40);
                     sSCOA_ITEM_GUID = line.Substring(107, 40);
@@ -173,7 +170,6 @@ namespace TestApp_UDTT
                     sSCOA_REGION_GUID = line.Substring(227, 40);
                     sEntityCostCentreCode = line.Substring(267, 10);
                     sEntitySubItemCode = line.Substring(277, 10);
-                    line.Substring(287, 20);
                     sCreditSCOA_FUNCTION_GUID = line.Substring(307, 40);
                     sCreditSCOA_FUND_GUID = line.Substring(347, 40);
                     sCreditSCOA_ITEM_GUID = line.Substring(387, 40);
@@ -182,8 +178,6 @@ namespace TestApp_UDTT
                     sCreditSCOA_REGION_GUID = line.Substring(507, 40);
                     sCreditEntityCostCentreCode = line.Substring(547, 10);
                     sCreditEntitySubItemCode = line.Substring(557, 10);
-                    line.Substring(567, 20);
-                    line.Substring(587, 8);
                     sEntityProjectCode = line.Substring(595, 10);
                     sCreditEntityProjectCode = line.Substring(605, 10);
                     // The period is the first 6 characters of the 8-character transaction date at
@@ -193,9 +187,8 @@ namespace TestApp_UDTT
                     // the last two: "000001234" + "56" reads as 1234.56.
                     string wholePart = line.Substring(16, 9);
                     string decimalPart = line.Substring(25, 2);
-                    // The ?? never applies because the concatenation is never null; commas become
-                    // dots so the invariant-culture parse reads a decimal point.
-                    string sDebitAmountNumberString = (wholePart + "." + decimalPart ?? "").Trim().Replace(',', '.');
+                    // Commas become dots so the invariant-culture parse reads a decimal point.
+                    string sDebitAmountNumberString = (wholePart + "." + decimalPart).Trim().Replace(',', '.');
                     double calculatedDebitAmount;
                     if (!double.TryParse(
                         sDebitAmountNumberString,
@@ -310,7 +303,6 @@ namespace TestApp_UDTT
                     // ExecutionTime is reported in milliseconds, so dividing by 1000 gives whole
                     // seconds, truncated.
                     long executionTime = (long)conn.RetrieveStatistics()["ExecutionTime"] / 1000;
-                    string batchNumber = cmd.Parameters["@intBatchNumber"].Value.ToString();
                     Console.WriteLine("     --- Completed Updating the database...");
                     Console.WriteLine("             Return Status:  " + cmd.Parameters["@chvReturnStatus"].Value.ToString());
                     Console.WriteLine("             Batch Number:  " + cmd.Parameters["@intBatchNumber"].Value.ToString());
