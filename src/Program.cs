@@ -83,12 +83,6 @@ namespace TestApp_UDTT
                     }
                 }
             }
-            catch (UnauthorizedAccessException e)
-            {
-                Console.WriteLine("ERROR TYPE: " + e.GetType()?.ToString());
-                Console.WriteLine("Message: " + e.Message);
-                return;
-            }
             catch (Exception e)
             {
                 Console.WriteLine("ERROR TYPE: " + e.GetType()?.ToString());
